@@ -71,8 +71,8 @@ namespace MinoTia.EIS {
 
         /// <summary>
         /// Stores an AUTOMATIC_LINK row for the entity, then hands the entity to XEIS. If the store
-        /// fails, the error is swallowed and no XEIS copy is attempted. A state that is not an
-        /// Entity raises a NullReferenceException, which is not caught here.
+        /// fails, the error goes to the audit log as a warning and no XEIS copy is attempted. A
+        /// state that is not an Entity raises a NullReferenceException, which is not caught here.
         /// </summary>
         internal static void LinkWorker(object state) {
             DateTime startTime = DateTime.UtcNow;
@@ -88,7 +88,10 @@ namespace MinoTia.EIS {
                 try {
                     EisDAL.UpdateData<DTOAutomaticLink>(dto);
                 }
-                catch { return; }
+                catch (Exception ex) {
+                    AuditUtils.LogMessage(AuditLevel.Warning, AuditFacility.EIS, "AutomaticLink Warning: \r\n" + ex.Message, InstantHelper.BuildContractDictionary("ex", ex));
+                    return;
+                }
                 // Called after the row is stored, so the original is recorded for linking before
                 // any copy exists.
                 XEIS.XEISWorker(newEntity);

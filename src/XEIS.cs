@@ -106,7 +106,7 @@ namespace MinoTia.EIS {
                 // The copy's identifier is the original prefixed with "X". For example, "12345"
                 // becomes "X12345" in the XEIS domain.
                 entity.Identifier = "X" + entity.Identifier;
-                // If the create fails, no link is made and the method returns quietly.
+                // If the create fails, no link is made and the method returns.
                 var inserted = CreateEntity(entity);
                 if (!inserted) return;
                 var entityManagementImpl = new MinoTia.EIS.ServiceGenericImplementation.EntityManagementImpl();
@@ -121,8 +121,8 @@ namespace MinoTia.EIS {
         }
         /// <summary>
         /// Returns false when the entity type is not in the cache, is not classified as
-        /// "HL7-RIM-V3-Entity", or the create throws. A NoNotification fault still counts as
-        /// created, but then no audit entry is written.
+        /// "HL7-RIM-V3-Entity", or the create throws, which is logged as a warning. A
+        /// NoNotification fault still counts as created, but then no audit entry is written.
         /// </summary>
         private static bool CreateEntity(Entity entity) {
             DateTime startTime = DateTime.UtcNow;
@@ -146,7 +146,7 @@ namespace MinoTia.EIS {
                     } 
                 }
                 catch (FaultException<NoNotification>) { }
-                catch { return false; }
+                catch (Exception ex) { LogWarning(ex); return false; }
                 return true;
             }
             finally {

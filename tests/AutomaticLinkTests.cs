@@ -52,13 +52,19 @@ namespace MinoTia.EIS.Tests {
             return new Entity { DomainIdentifier = domainIdentifier, EntityTypeIdentifier = entityTypeIdentifier, Identifier = "e" + Guid.NewGuid().ToString("N") };
         }
         [Fact]
-        public void Link_StoresAutomaticLinkRow_AndCopiesNoOtherClassifier() {
+        public void Link_StoresAutomaticLinkRow_WarnsWhenItCannot_AndCopiesNoOtherClassifier() {
             var device = NewEntity("HOSP", "Device");
             var identifier = device.Identifier;
             Link(device, 1);
             Assert.Equal(1, Count("SELECT COUNT(*) FROM AUTOMATIC_LINK WHERE (ENTITY_IDENTIFIER, ENTITY_TYPE_IDENTIFIER, DOMAIN_IDENTIFIER) = ($1, 'Device', 'HOSP')", identifier));
             Assert.Equal(0, Count("SELECT COUNT(*) FROM ENTITY WHERE IDENTIFIER = $1", "X" + identifier));
             Assert.Equal(0, Count("SELECT COUNT(*) FROM LINK WHERE LINKED_ENTITY_IDENTIFIER = $1", identifier));
+            var settings = ConfigurationManager.ServiceAppSettings;
+            var connectionString = settings["EISConnectionString"];
+            settings["EISConnectionString"] = connectionString.Replace("Database=backend", "Database=missing");
+            try { Link(NewEntity("HOSP", "Device"), 1); }
+            finally { settings["EISConnectionString"] = connectionString; }
+            Assert.Equal(1, Logged("Warning: EIS AutomaticLink Warning", "\"missing\""));
         }
         [Fact]
         public void Link_CopiesEntityIntoXEISDomain() {
