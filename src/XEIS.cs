@@ -225,11 +225,11 @@ namespace MinoTia.EIS {
                     var detailType = ex.GetType();
                     if (detailType.ToString().Contains("FaultException")) {
                         //  Show detail details
-                        var detailDetail = detailType.GetProperty("Detail");
+                        var detailPropertyInfo = detailType.GetProperty("Detail");
                         // A non-generic FaultException has no Detail, so only the header is
                         // returned.
-                        if (detailDetail == null) return buffer.ToString();
-                        var actualDetail = detailDetail.GetValue(ex, null);
+                        if (detailPropertyInfo == null) return buffer.ToString();
+                        var actualDetail = detailPropertyInfo.GetValue(ex, null);
                         detailType = actualDetail.GetType();
                         buffer.Append("\tDetail type : " + detailType.FullName);
                         try {
